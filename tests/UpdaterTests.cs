@@ -97,7 +97,7 @@ namespace TorlaRia.Tests
                     else if (open.GetType().Name == "DialogForm")
                     {
                         All(open).First(box => box.GetType() == typeof(ComboBox) && box.Text == "").Text = file;
-                        ((Button)All(open).First(open_button => open_button is Button && open_button.Text == "Open")).PerformClick();
+                        ((Button)All(open).First(control => control is Button && control.Text == "Open")).PerformClick();
                     }
                 }
             };
