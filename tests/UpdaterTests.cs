@@ -38,11 +38,11 @@ namespace TorlaRia.Tests
             StopBoard(board);
         }
 
-        // Start the stand-in on a port, answering CRC errors to its first crcErrors blocks
-        static Process StartBoard(string port, int crcErrors)
+        // Start the stand-in on a port, answering CRC errors (or the given answer) to its first crcErrors blocks
+        static Process StartBoard(string port, int crcErrors, string answer = "22")
         {
             File.Delete(port);
-            Process started = Process.Start(new ProcessStartInfo("python3", "dalteno_board.py " + port + " " + crcErrors)
+            Process started = Process.Start(new ProcessStartInfo("python3", "dalteno_board.py " + port + " " + crcErrors + " " + answer)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -162,12 +162,13 @@ namespace TorlaRia.Tests
         }
 
         [Theory]
-        [InlineData(3, "DalteNo successfully updated!\nOK to disconnect.", Firmware)]
-        [InlineData(4, "CRC Failed!", "")]
-        public void UpdateResendsABlockUpToThreeTimesOnCrcErrors(int crcErrors, string message, string accepted)
+        [InlineData(3, "22", "DalteNo successfully updated!\nOK to disconnect.", Firmware)]
+        [InlineData(4, "22", "CRC Failed!", "")]
+        [InlineData(1, "33", "Update Failed!\nUnexpected response from target", "")]
+        public void UpdateResendsABlockUpToThreeTimesOnCrcErrorsAndStopsOnAnyOtherAnswer(int crcErrors, string answer, string message, string accepted)
         {
             StopBoard(board);
-            board = StartBoard(BoardPort, crcErrors);
+            board = StartBoard(BoardPort, crcErrors, answer);
             Assert.Equal(new[] { message }, Update(Firmware));
             Assert.Equal(accepted, StopBoard(board));
         }

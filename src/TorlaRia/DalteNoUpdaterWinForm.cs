@@ -198,6 +198,11 @@ namespace TorlaRia
                             return;
                         }
                         break;
+
+                    default: // any other answer, leave the update
+                        updateFailed("Update Failed!\nUnexpected response from target");
+                        comPort.Close();
+                        return;
                 }
 
                 // move on to the next block
@@ -215,7 +220,7 @@ namespace TorlaRia
         }
         private void updateFailed(string message)
         {
-            MessageBox.Show("CRC Failed!");
+            MessageBox.Show(message);
             progressBarUpdate.Value = 0;
         }
 
