@@ -69,7 +69,7 @@ namespace TorlaRia
 
         private void buttoUpdate_Click(object sender, EventArgs e)
         {
-            long fileLength = 0; int currentProgress = 0; int currentpage=0; int failCount = 0; int bytesSent = 0;
+            long fileLength = 0; int blockLength = 0; int currentpage=0; int failCount = 0; int bytesSent = 0;
             byte[] allBytes;
             string comPortName;
             BootloaderResponse targetResponse;
@@ -157,7 +157,7 @@ namespace TorlaRia
             while (currentpage < fileLength)
             {
                 // Read the length of the next block from its first two bytes and include those two bytes
-                currentProgress = (allBytes[currentpage] << 8 | allBytes[currentpage + 1]) + 2;
+                blockLength = (allBytes[currentpage] << 8 | allBytes[currentpage + 1]) + 2;
 
                 // Discard any serial waiting in the rx buffer
                 comPort.DiscardInBuffer();
@@ -165,7 +165,7 @@ namespace TorlaRia
                 // Send the next block...
                 try
                 {
-                    comPort.Write(allBytes, currentpage, currentProgress);
+                    comPort.Write(allBytes, currentpage, blockLength);
                     targetResponse = (BootloaderResponse)(byte)comPort.ReadByte();
                 }
                 catch(Exception g7)
@@ -178,7 +178,7 @@ namespace TorlaRia
                 switch (targetResponse)
                 {
                     case BootloaderResponse.OK: // i.e. 'OK'
-                        bytesSent = bytesSent + currentProgress;
+                        bytesSent = bytesSent + blockLength;
                         failCount=0;
                         int progress = (int)((float)bytesSent / (float)fileLength * 100d);
                         progressBarUpdate.Value = progress;
@@ -189,7 +189,7 @@ namespace TorlaRia
                         if (++failCount < 4)
                         {
                             // step back so the same block is sent again
-                            currentpage = currentpage - currentProgress;
+                            currentpage = currentpage - blockLength;
                         }
                         else // leave the update
                         {
@@ -206,7 +206,7 @@ namespace TorlaRia
                 }
 
                 // move on to the next block
-                currentpage = currentpage + currentProgress;
+                currentpage = currentpage + blockLength;
             }
             comPort.Close();
             updateSuccess();
