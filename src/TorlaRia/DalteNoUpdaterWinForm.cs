@@ -121,7 +121,7 @@ namespace TorlaRia
             {
                 allBytes = stringToByteArrayFastest(contents);
             }
-            catch(Exception e2)
+            catch(Exception)
             {
                 MessageBox.Show("File supplied not valid update file!");
                 return;
@@ -135,9 +135,9 @@ namespace TorlaRia
             {
                 comPort.Open();
             }
-            catch(Exception c3)
+            catch(Exception comError)
             {
-                MessageBox.Show("COM Error: " + c3.Message);
+                MessageBox.Show("COM Error: " + comError.Message);
                 return;
             }
 
@@ -168,7 +168,7 @@ namespace TorlaRia
                     comPort.Write(allBytes, currentpage, blockLength);
                     targetResponse = (BootloaderResponse)(byte)comPort.ReadByte();
                 }
-                catch(Exception g7)
+                catch(Exception)
                 {
                     MessageBox.Show("Serial Error!\nNo response from target");
                     comPort.Close();
