@@ -166,7 +166,7 @@ namespace TorlaRia
                 try
                 {
                     comPort.Write(allBytes, currentpage, blockLength);
-                    targetResponse = (BootloaderResponse)(byte)comPort.ReadByte();
+                    targetResponse = (BootloaderResponse)comPort.ReadByte();
                 }
                 catch(Exception)
                 {
@@ -180,7 +180,7 @@ namespace TorlaRia
                     case BootloaderResponse.OK: // i.e. 'OK'
                         bytesSent = bytesSent + blockLength;
                         failCount=0;
-                        int progress = (int)((float)bytesSent / (float)fileLength * 100d);
+                        int progress = (int)((float)bytesSent / fileLength * 100d);
                         progressBarUpdate.Value = progress;
                         break;
 
@@ -241,7 +241,7 @@ namespace TorlaRia
 
         public int GetHexVal(char hex)
         {
-            int val = (int)hex;
+            int val = hex;
             //For uppercase A-F letters:
             return val - (val < 58 ? 48 : 55);
         }
